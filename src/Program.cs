@@ -272,13 +272,13 @@ namespace Pelbelio.DeviceAccessNativeHost
                     return false;
                 }
 
-                byte[] length = new byte[4];
-                length[0] = unchecked((byte)(payload.Length & 0xff));
-                length[1] = unchecked((byte)((payload.Length >> 8) & 0xff));
-                length[2] = unchecked((byte)((payload.Length >> 16) & 0xff));
-                length[3] = unchecked((byte)((payload.Length >> 24) & 0xff));
+                byte[] prefix = new byte[4];
+                prefix[0] = unchecked((byte)(payload.Length & 0xff));
+                prefix[1] = unchecked((byte)((payload.Length >> 8) & 0xff));
+                prefix[2] = unchecked((byte)((payload.Length >> 16) & 0xff));
+                prefix[3] = unchecked((byte)((payload.Length >> 24) & 0xff));
 
-                output.Write(length, 0, length.Length);
+                output.Write(prefix, 0, prefix.Length);
                 output.Write(payload, 0, payload.Length);
                 output.Flush();
                 Array.Clear(payload, 0, payload.Length);
