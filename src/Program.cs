@@ -200,11 +200,10 @@ namespace Pelbelio.DeviceAccessNativeHost
                         return false;
                     }
 
-                    object value = cryptographyKey.GetValue(
+                    rawGuid = cryptographyKey.GetValue(
                         MachineGuidValueName,
                         null,
-                        RegistryValueOptions.DoNotExpandEnvironmentNames);
-                    rawGuid = value as string;
+                        RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
                 }
 
                 Guid parsedGuid;
